@@ -14,6 +14,9 @@ namespace Launcher
 
         static string GetLauncherExternal()
         {
+            // LAUNCHER_EXTERNAL aponta o launcher para outro host (ex.: o host local de stubs/launcher-host).
+            string external = System.Environment.GetEnvironmentVariable("LAUNCHER_EXTERNAL");
+            if (!string.IsNullOrEmpty(external)) return external;
             return @"https://launcher.gameportal.example/new_launcher/";
         }
 
