@@ -13,10 +13,17 @@ namespace WpfAnimatedGif
     public static class ImageBehavior
     {
         public static readonly DependencyProperty AnimatedSourceProperty = DependencyProperty.RegisterAttached(
-            "AnimatedSource", typeof(ImageSource), typeof(ImageBehavior), new PropertyMetadata(null, OnAnimationChanged));
+            "AnimatedSource", typeof(ImageSource), typeof(ImageBehavior), new PropertyMetadata(null, OnAnimatedSourceChanged));
 
         public static readonly DependencyProperty RepeatBehaviorProperty = DependencyProperty.RegisterAttached(
-            "RepeatBehavior", typeof(RepeatBehavior), typeof(ImageBehavior), new PropertyMetadata(new RepeatBehavior(1), OnAnimationChanged));
+            "RepeatBehavior", typeof(RepeatBehavior), typeof(ImageBehavior), new PropertyMetadata(new RepeatBehavior(1), (d, e) => Play((Image)d)));
+
+        /// <summary>
+        /// The decoded frames of the current source, kept so a new repeat behaviour replays them
+        /// without decoding the GIF again.
+        /// </summary>
+        private static readonly DependencyProperty FramesProperty = DependencyProperty.RegisterAttached(
+            "Frames", typeof(ObjectAnimationUsingKeyFrames), typeof(ImageBehavior), new PropertyMetadata(null));
 
         public static void SetAnimatedSource(Image image, ImageSource value) => image.SetValue(AnimatedSourceProperty, value);
 
@@ -26,13 +33,13 @@ namespace WpfAnimatedGif
 
         public static RepeatBehavior GetRepeatBehavior(Image image) => (RepeatBehavior)image.GetValue(RepeatBehaviorProperty);
 
-        private static void OnAnimationChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnAnimatedSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if (d is not Image image)
-                return;
+            Image image = (Image)d;
 
             // Stops whatever played before; a null source leaves the Image empty.
             image.BeginAnimation(Image.SourceProperty, null);
+            image.SetValue(FramesProperty, null);
             ImageSource source = GetAnimatedSource(image);
             image.Source = source;
             if (source is not BitmapImage bitmap || bitmap.UriSource == null)
@@ -42,14 +49,24 @@ namespace WpfAnimatedGif
             if (decoder.Frames.Count < 2)
                 return;
 
-            ObjectAnimationUsingKeyFrames animation = new ObjectAnimationUsingKeyFrames();
+            ObjectAnimationUsingKeyFrames frames = new ObjectAnimationUsingKeyFrames();
             TimeSpan time = TimeSpan.Zero;
             foreach (BitmapFrame frame in decoder.Frames)
             {
-                animation.KeyFrames.Add(new DiscreteObjectKeyFrame(frame, KeyTime.FromTimeSpan(time)));
+                frames.KeyFrames.Add(new DiscreteObjectKeyFrame(frame, KeyTime.FromTimeSpan(time)));
                 time += GetDelay(frame);
             }
-            animation.Duration = time;
+            frames.Duration = time;
+            image.SetValue(FramesProperty, frames);
+            Play(image);
+        }
+
+        private static void Play(Image image)
+        {
+            if (image.GetValue(FramesProperty) is not ObjectAnimationUsingKeyFrames frames)
+                return;
+
+            ObjectAnimationUsingKeyFrames animation = frames.Clone();
             animation.RepeatBehavior = GetRepeatBehavior(image);
             image.BeginAnimation(Image.SourceProperty, animation);
         }
