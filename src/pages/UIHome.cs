@@ -753,7 +753,7 @@ public partial class UIHome : UserControl, IComponentConnector
             {
                 return;
             }
-            Process.Start("explorer.exe", path);
+            using (Process.Start("explorer.exe", path)) { }
         }
         catch
         { }
