@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -78,7 +76,7 @@ namespace Launcher.classes
             }
             finally
             {
-                TryDeleteFile(zipPath);
+                SelfUpdater.TryDelete(zipPath);
                 this.EndOperation(world);
             }
         }
@@ -146,10 +144,10 @@ namespace Launcher.classes
             {
                 if (world.Backup != null)
                 {
-                    TryDeleteFile(world.Backup);
+                    SelfUpdater.TryDelete(world.Backup);
                     world.Backup = null;
                 }
-                TryDeleteFile(zipPath);
+                SelfUpdater.TryDelete(zipPath);
                 this.EndOperation(world);
             }
         }
@@ -305,32 +303,13 @@ namespace Launcher.classes
             world.Progression = 0;
             this.RaiseChanged();
 
-            string actualHash;
-            using (HttpResponseMessage response = await Core.Http.GetAsync(world.ZIP, HttpCompletionOption.ResponseHeadersRead))
+            // No time cap, unlike the launcher's own update: a client download may rightly take
+            // longer.
+            string actualHash = await SelfUpdater.DownloadWithSha256Async(world.ZIP, zipPath, (_, percent) =>
             {
-                response.EnsureSuccessStatusCode();
-                long totalBytes = response.Content.Headers.ContentLength ?? -1;
-                using (IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-                using (Stream source = await response.Content.ReadAsStreamAsync())
-                using (FileStream target = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
-                {
-                    byte[] buffer = new byte[81920];
-                    long transferred = 0;
-                    int read;
-                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                    {
-                        await target.WriteAsync(buffer, 0, read);
-                        hash.AppendData(buffer, 0, read);
-                        transferred += read;
-                        if (totalBytes > 0 && (int)(transferred * 100 / totalBytes) != world.Progression)
-                        {
-                            world.Progression = (int)(transferred * 100 / totalBytes);
-                            this.RaiseChanged();
-                        }
-                    }
-                    actualHash = Convert.ToHexString(hash.GetHashAndReset());
-                }
-            }
+                world.Progression = percent;
+                this.RaiseChanged();
+            }, Timeout.InfiniteTimeSpan);
 
             world.Downloading = false;
             if (!string.IsNullOrEmpty(world.Sha256) && !string.Equals(actualHash, world.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -429,18 +408,6 @@ namespace Launcher.classes
             this.RaiseChanged();
             ZipFile.ExtractToDirectory(world.Backup, root, true);
             world.Extracting = false;
-        }
-
-        private static void TryDeleteFile(string path)
-        {
-            try
-            {
-                if (File.Exists(path)) File.Delete(path);
-            }
-            catch (Exception ex)
-            {
-                Log.Error("Não consegui apagar: " + path, ex);
-            }
         }
 
         private static void TryDeleteDirectory(string path)

@@ -89,7 +89,7 @@ namespace Launcher.classes {
         reportProgress?.Invoke("Baixando atualização...", 0);
         // The hash is computed while streaming, so the file on disk and the checked hash come from
         // the same bytes.
-        string actualHash = await DownloadWithSha256Async(manifest.LauncherUrl, downloadPath, reportProgress);
+        string actualHash = await DownloadWithSha256Async(manifest.LauncherUrl, downloadPath, reportProgress, DownloadTimeout);
 
         // Checked only after the signature passed, so the expected hash itself is authenticated.
         if (!string.Equals(actualHash, manifest.LauncherSha256, StringComparison.OrdinalIgnoreCase)) {
@@ -357,13 +357,13 @@ namespace Launcher.classes {
       }
     }
 
-    private static async Task<string> DownloadWithSha256Async(string url, string destination, Action<string, int> reportProgress) {
+    internal static async Task<string> DownloadWithSha256Async(string url, string destination, Action<string, int> reportProgress, TimeSpan timeout) {
       // The old file is deleted first because FileMode.CreateNew throws if the file already
       // exists.
       TryDelete(destination);
       // The timeout covers the whole transfer, headers and body. A stalled download cancels
       // instead of producing a partial file that could be installed.
-      using (var cts = new System.Threading.CancellationTokenSource(DownloadTimeout))
+      using (var cts = new System.Threading.CancellationTokenSource(timeout))
       using (HttpResponseMessage response = await Core.Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token)) {
         response.EnsureSuccessStatusCode();
 
@@ -423,7 +423,7 @@ namespace Launcher.classes {
     }
 
     /// <summary>Apaga o arquivo se existir, registrando falhas. Retorna true se não houve erro.</summary>
-    private static bool TryDelete(string path) {
+    internal static bool TryDelete(string path) {
       try {
         if (File.Exists(path)) {
           File.Delete(path);
