@@ -359,7 +359,7 @@ namespace Launcher.classes
                 string canonical = ClientVersion + "\n" + ZIP + "\n" + Sha256 + "\n" + AvailableAtUtc;
                 using (var ecdsa = ECDsa.Create())
                 {
-                    ecdsa.ImportFromPem("-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEoNTtM1ULvHAKLXtpsnqz8XNdz3Mh\nUo1IRKWLfcGXY0fhraHmDMM1W/lsIjX5IP5KBsZISOPfKi0hRmZQAW9sLQ==\n-----END PUBLIC KEY-----");
+                    ecdsa.ImportFromPem(Config.UpdatePublicKeyPem);
                     // Malformed base64 or key data throws and is reported as a verification error,
                     // still returning false.
                     if (ecdsa.VerifyData(Encoding.UTF8.GetBytes(canonical), Convert.FromBase64String(Signature), HashAlgorithmName.SHA256))
