@@ -220,7 +220,7 @@ namespace Launcher.assets
                 return null;
 
             var guidSP = new Guid("4C96BE40-915C-11CF-99D3-00AA004AE837"); // SID_STopLevelBrowser
-            var guidSB = new Guid("000214E2-0000-0000-C000-000000000046"); // IID_IShellBrowser
+            var guidSB = typeof(IShellBrowser).GUID;
             object browserObj;
             ((IServiceProvider)windowObj).QueryService(ref guidSP, ref guidSB, out browserObj);
             ((IShellBrowser)browserObj).QueryActiveShellView(out object viewObj);
@@ -234,7 +234,7 @@ namespace Launcher.assets
         private static IntPtr FindItemPidl(IFolderView view, string filePath)
         {
             view.ItemCount(SVGIO_ALLVIEW, out int count);
-            var shellItemGuid = new Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe"); // IID_IShellItem
+            var shellItemGuid = typeof(IShellItem).GUID;
 
             for (int i = 0; i < count; i++)
             {
