@@ -40,7 +40,7 @@ namespace Launcher
             {
                 DragMove();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
