@@ -1,14 +1,11 @@
 namespace Launcher.pages;
 
 using System;
-using System.CodeDom.Compiler;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
@@ -21,7 +18,7 @@ using WpfAnimatedGif;
 /// <summary>
 /// Página inicial com o botão de ação principal do mundo selecionado.
 /// </summary>
-public partial class UIHome : UserControl, IComponentConnector
+public partial class UIHome : UserControl
 {
     /// <summary>
     /// Brushes are built once and shared by every instance; VerticalGradient freezes its gradients
